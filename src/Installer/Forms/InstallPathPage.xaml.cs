@@ -1,0 +1,186 @@
+using InstHostWpf.Services;
+using System;
+using System.IO;
+using System.Windows;
+using System.Windows.Controls;
+using Microsoft.Win32;
+using InstInterface;
+
+namespace InstHostWpf.Forms
+{
+    public partial class InstallPathPage : Page, IPage
+    {
+        //Контроллер страниц
+        private PageControl control;
+        //Id страницы
+        private PageName id;
+        private PathValidationService service;
+
+        public bool IsWorkNeeded()
+        {
+            return SilentInstallerService.IsSilentMode;
+        }
+
+        public InstallPathPage()
+        {
+            InitializeComponent();
+            title.Text = "Выбор пути установки";
+            messageLabel.Text = "*Путь должен содержать буквы только латинского алфавита.";
+            ChooseButton.Content = "Выбрать...";
+            continueButton.Content = "Продолжить";
+        }
+
+        public InstallPathPage(PageControl control) : this()
+        {
+            this.control = control;
+            this.id = PageName.InstallPath;
+            errorLabel.Visibility = Visibility.Hidden;
+        }
+
+        public void DoWork()
+        {
+            if (SilentInstallerService.IsSilentMode)
+            {
+                Dispatcher.Invoke(() =>
+                {
+                    if (!String.IsNullOrEmpty(SilentInstallerService.InputInstallPath))
+                    {
+                        PathLabel.Text = SilentInstallerService.InputInstallPath;
+                    }
+                    if (continueButton.IsEnabled)
+                    {
+                        ConfirmButton_Click(this, new RoutedEventArgs());
+                    }
+                });
+            }
+        }
+
+        private void ConfirmButton_Click(object sender, RoutedEventArgs e)
+        {
+            InstructionLoader.GetInstance().ChoosenPath = service.Path;
+
+            var product = InstructionLoader.GetInstance().product;
+
+            var product_name = product.ProductDescription.Name;
+            var product_status = InstructionLoader.GetInstance().product.Status;
+
+            if ((product_name.Contains("ZenvalorPoster") || product_name.Contains("ZenvalorDroid") || product_name.Contains("ZenvalorBox") || product_name.Contains("ProjectMaker")) && product_status == ProductInstructionStatusEnum.OverwriteExisting)
+            {
+                if (NeedShowEaPage())
+                    control.NextPage(PageName.ExternalAssemblies);
+                else
+                    control.NextPage(PageName.Auth);
+            }
+            else
+            {
+                if(InstructionLoader.GetInstance().product.GetCustomParam("IsFreeDemo") == "true")
+                    control.NextPage(PageName.Installation);
+                else if (product.GetCustomParam("IsDemoWithLicense") == "true")
+                    control.NextPage(PageName.Take);
+                else
+                    control.NextPage(PageName.Auth);
+            }
+        }
+
+        private bool NeedShowEaPage()
+        {
+            try
+            {
+                foreach (RegistryKey companyKey in RegistryActions.GetSubKeys(Registry.CurrentUser.OpenSubKey(@"Software\CyneRex")))
+                {
+                    foreach (RegistryKey productKey in RegistryActions.GetSubKeys(companyKey))
+                    {
+                        foreach (RegistryKey versionKey in RegistryActions.GetSubKeys(productKey))
+                        {
+                            string assembliesPath = versionKey?.GetValue("InstallDir")?.ToString() + @"\Progs\ExternalAssemblies\";
+                            if (Directory.Exists(assembliesPath) && Directory.GetFiles(assembliesPath, "*.*", SearchOption.AllDirectories).Length != 0)
+                            {
+                                return true;
+                            }
+                        }
+                    }
+                }
+                return false;
+            }
+            catch (Exception ex)
+            {
+                Logger.WriteE("Ошибка подготовки страницы выбора ExternalAssemblies. Msg: " + ex.Message + " StackTrace: " + ex.StackTrace);
+                return false;
+            }
+        }
+
+        private void ChooseButton_Click(object sender, RoutedEventArgs e)
+        {
+            Logger.Write("Инициализация диалога дерикторий");
+            try
+            {
+                var folderDialog = new System.Windows.Forms.FolderBrowserDialog();
+                folderDialog.Description = "Выберите директорию установки";
+
+                if (folderDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+                {
+                    PathLabel.Text = folderDialog.SelectedPath;
+                }
+            }
+            catch (System.Exception ex)
+            {
+                Logger.Write("Ошибка инициализации: ", ex);
+                control.ExitWithError();
+            }
+        }
+
+        private void PathLabel_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
+        {
+            PathValidation();
+        }
+
+        private void PathValidation()
+        {
+            if (service == null)
+            {
+                return;
+            }
+            service.Path = PathLabel.Text;
+            switch (service.CurrentPathState)
+            {
+                case PathState.FolderNotFound:
+                    errorLabel.Visibility = Visibility.Hidden;
+                    continueButton.IsEnabled = true;
+                    break;
+                case PathState.Correct:
+                    errorLabel.Visibility = Visibility.Hidden;
+                    continueButton.IsEnabled = true;
+                    break;
+                case PathState.Incorrect:
+                    errorLabel.Content = "Некорректный путь";
+                    errorLabel.Visibility = Visibility.Visible;
+                    continueButton.IsEnabled = false;
+                    break;
+                case PathState.NotEnoughMemory:
+                    errorLabel.Content = "Недостаточно памяти на диске";
+                    errorLabel.Visibility = Visibility.Visible;
+                    continueButton.IsEnabled = false;
+                    break;
+                default: break;
+            }
+        }
+
+        public void Pause()
+        {
+        }
+
+        public void Continue()
+        {
+        }
+
+        public void Prepare(object param = null)
+        {
+            errorLabel.Visibility = Visibility.Hidden;
+            PathLabel.Text = @"C:\Program Files\CyneRex";
+            service = PathValidationService.GetInstance();
+            continueButton.IsEnabled = false;
+            PathValidation();
+
+        }
+    }
+}

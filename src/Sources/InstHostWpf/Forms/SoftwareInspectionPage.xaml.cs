@@ -1,0 +1,121 @@
+using System.Collections.Generic;
+using System.Windows;
+using System.Windows.Controls;
+using InstInterface;
+using InstInterface.Requirements;
+using InstInterface.Utils;
+using SupportLib;
+using InstHostWpf.Services;
+
+namespace InstHostWpf.Forms
+{
+	/// <summary>
+	///     Логика взаимодействия для SoftwareInspectionPage.xaml
+	/// </summary>
+	public partial class SoftwareInspectionPage : Page, IPage
+	{
+		private SoftwareInspectionPage()
+		{
+			InitializeComponent();
+			title.Text = "Подготавливаем установку";
+			
+		}
+
+		private PageControl control;
+		private PageName id;
+		private bool IsSuccess=true;
+		RequirementService service;
+		List<MessageStruct> messages;
+
+		public SoftwareInspectionPage(PageControl control) : this()
+		{
+			this.control = control;
+			id = PageName.SoftwareInspectionPage;
+			messages = new List<MessageStruct>();
+			service = RequirementService.GetInstance();
+			IProductInstallInstruction pr = InstructionLoader.GetInstance().product;
+			service.Soft = new List<IProductInstallInstruction>() { pr };
+			service.Defined =() => {
+				foreach (var requirement in service.Requirements)
+				{
+					if (!requirement.IsAvailable)
+					{
+						IsSuccess = false;
+						messages.Add(new MessageStruct
+						{
+							Message = requirement.WarningText,
+							ExternalLink = requirement.ExternalLink
+						});
+					}
+				}
+			};
+		}
+
+		public void DoWork()
+		{
+			messages.Clear();
+
+			service?.Define();
+
+
+			IProductInstallInstruction prod = InstructionLoader.GetInstance().product;
+			var nextPage = PageName.LicenseAggPage;
+
+			if (prod.Status == ProductInstructionStatusEnum.Registration)
+				nextPage = PageName.RegistrationPage;
+			else if (prod.GetCustomParam("IsFreeDemo") == "true")
+				nextPage = PageName.GetLicensePage;
+			else if (prod.Status == ProductInstructionStatusEnum.Upgrading)
+				nextPage = PageName.LoginPage;
+			else if (prod.Status == ProductInstructionStatusEnum.Uninstall)
+				nextPage = PageName.UninstallOptionsPage;
+			else if (prod.Status == ProductInstructionStatusEnum.Installing)
+				nextPage = PageName.LoginPage;
+			
+			if (IsSuccess)
+			{
+                if (nextPage != PageName.LicenseAggPage)
+                {
+                    control.NextPage(nextPage);
+                } 
+			}
+			else {
+				control.ErrorPage(id, new ErrorPageInfo
+				{
+					Title = "Ошибка проверки оборудования",
+					IsManyMessages=true,
+					IsRepeatable=true,
+					Messages= messages,
+					AdditionalButtonName= "Пропустить",
+					AdditionalButtonAction= (o, args) => {
+						control.NextPage(nextPage);
+					}
+				});
+			}
+		}
+
+
+		#region IPage
+
+
+		public bool IsWorkNeeded()
+		{
+			return true;
+		}
+
+		public void Pause()
+		{
+		}
+
+		public void Continue()
+		{
+		}
+
+		public void Prepare(object param = null)
+		{
+			IsSuccess = true;
+			messages.Clear();
+		}
+		#endregion
+	}
+}
