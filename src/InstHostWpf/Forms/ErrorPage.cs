@@ -113,7 +113,7 @@ namespace InstHostWpf.Forms
         public ErrorPage(PageControl control) : this()
         {
             this.control = control;
-            this.id = InstInterface.PageName.ErrorPage;
+            this.id = InstInterface.PageName.PageError;
         }
 
         public void DoWork()

@@ -98,11 +98,11 @@ namespace InstHostWpf.Forms
                 Logger.WriteE("Ошибка подготовки страницы выбора ExternalAssemblies. Msg: " + e.Message + " StackTrace: " + e.StackTrace);
                 if (InstructionLoader.GetInstance().product.GetCustomParam("IsDemoWithLicense") == "true")
                 {
-                    control.NextPage(PageName.InstallPage);
+                    control.NextPage(PageName.PageRegistration);
                 }
                 else
                 {
-                    control.NextPage(PageName.DoneInstallPage);
+                    control.NextPage(PageName.PageLogin);
                 }
 
                 return;
@@ -122,11 +122,11 @@ namespace InstHostWpf.Forms
 
             if (product.GetCustomParam("IsDemoWithLicense") == "true")
             {
-                control.NextPage(PageName.InstallPage);
+                control.NextPage(PageName.PageRegistration);
                 return;
             }
 
-            control.NextPage(PageName.DoneInstallPage);
+            control.NextPage(PageName.PageLogin);
         }
 
         private void Licenses_SelectionChanged(object sender, SelectionChangedEventArgs e)

@@ -114,13 +114,13 @@ namespace InstHostWpf.Forms
             SaleHardwareAccessibility license = (Licenses.SelectedItem as ListItemsContainer).License;
             license.Sale.NeedActivate = activateHardware.IsChecked ?? true; //применяется для silent (считывается в AuthorizationService в методе Activate)            
             AuthorizationService.GetInstance().GetLicenses(license);
-            if(AuthorizationService.GetInstance().ErrorCode == ErrorType.None)
+            if(AuthorizationService.GetInstance().ErrorCode == ErrCode.Successfull)
             {
-                control.NextPage(PageName.ExternalAssembliesPage);
+                control.NextPage(PageName.PageInstall);
             }
             else
             {
-                control.ErrorPage(PageName.LicensePage, new ErrorPageInfo()
+                control.ErrorPage(PageName.PageLicense, new ErrorPageInfo()
                 {
                     IsRepeatable = true,
                     Message = "Не удалось получить лицензию",

@@ -33,7 +33,7 @@ namespace InstHostWpf.Forms
         public InstallPathPage(PageControl control) : this()
         {
             this.control = control;
-            this.id = PageName.InstallPath;
+            this.id = PageName.PageInstallPath;
             errorLabel.Visibility = Visibility.Hidden;
         }
 
@@ -64,21 +64,21 @@ namespace InstHostWpf.Forms
             var product_name = product.ProductDescription.Name;
             var product_status = InstructionLoader.GetInstance().product.Status;
 
-            if ((product_name.Contains("ZenvalorPoster") || product_name.Contains("ZenvalorDroid") || product_name.Contains("ZenvalorBox") || product_name.Contains("ProjectMaker")) && product_status == ProductInstructionStatusEnum.OverwriteExisting)
+            if ((product_name.Contains("ZenvalorPoster") || product_name.Contains("ZenvalorDroid") || product_name.Contains("ZenvalorBox") || product_name.Contains("ProjectMaker")) && product_status == ProductInstructionStatusEnum.Install)
             {
                 if (NeedShowEaPage())
-                    control.NextPage(PageName.ExternalAssemblies);
+                    control.NextPage(PageName.PageExternalAssemblies);
                 else
-                    control.NextPage(PageName.Auth);
+                    control.NextPage(PageName.PageLogin);
             }
             else
             {
                 if(InstructionLoader.GetInstance().product.GetCustomParam("IsFreeDemo") == "true")
-                    control.NextPage(PageName.Installation);
+                    control.NextPage(PageName.PageInstall);
                 else if (product.GetCustomParam("IsDemoWithLicense") == "true")
-                    control.NextPage(PageName.Take);
+                    control.NextPage(PageName.PageRegistration);
                 else
-                    control.NextPage(PageName.Auth);
+                    control.NextPage(PageName.PageLogin);
             }
         }
 

@@ -9,7 +9,6 @@ using Forms = System.Windows.Forms;
 using InstInterface;
 using System.Threading;
 using static InstHostWpf.Services.RegistryActions;
-using static InstHostWpf.Services.PreInstallActions;
 using InstGlobal;
 
 namespace InstHostWpf.Forms
@@ -54,7 +53,7 @@ namespace InstHostWpf.Forms
         public InstallationPage(PageControl control) : this()
         {
             this.control = control;
-            this.id = PageName.Installation;
+            this.id = PageName.PageInstall;
         }
 
 
@@ -87,6 +86,7 @@ namespace InstHostWpf.Forms
 
             //Основное сообщение об ошибке
             string completeMessage = errorTitile + (string.IsNullOrEmpty(errorMessage) ? "" : ": \n" + errorMessage);
+            lastErrorMessage = completeMessage;
 
             try
             {
@@ -116,7 +116,7 @@ namespace InstHostWpf.Forms
             this.isSuccess = isSuccess;
             if (isSuccess)
             {
-                control.NextPage(PageName.Finish);
+                control.NextPage(PageName.PageSuccess);
             }
             else
             {
@@ -157,6 +157,16 @@ namespace InstHostWpf.Forms
             });
         }
 
+        public void DoWork()
+        {
+            if (authorizationService.ProductLicense != null)
+            {
+                product.Licenses.Add(authorizationService.ProductLicense);
+            }
+            installThread = new Thread(product.Install) { IsBackground = true };
+            installThread.Start();
+        }
+
         public void Pause()
         {
             installThread?.Suspend();
@@ -178,23 +188,23 @@ namespace InstHostWpf.Forms
                 //Получение экземпляра сервиса авторизации
                 authorizationService = AuthorizationService.GetInstance();
 
-                var product = InstructionLoader.GetInstance().product;
+                product = InstructionLoader.GetInstance().product;
                 authorizationService.CurrentProduct = product;
 
                 var description = product.ProductDescription;
                 productInfoLabel.Text = String.Format("Процесс установки {0}: {1}, v. {2}", description.Name, description.Locale, description.Version);
 
-                if(product.Status == ProductInstructionStatusEnum.OverwriteExisting)
+                if(product.Status == ProductInstructionStatusEnum.Install)
                 {
                     InstallPath = PathValidationService.GetInstance().Path;
                     uninstallMode = false;
                 }
-                if (product.Status == ProductInstructionStatusEnum.ChooseInstallPath)
+                if (product.Status == ProductInstructionStatusEnum.Reinstall)
                 {
                     InstallPath = InstructionLoader.GetInstance().ChoosenPath;
                     uninstallMode = false;
                 }
-                if (product.Status == ProductInstructionStatusEnum.Remove)
+                if (product.Status == ProductInstructionStatusEnum.Delete)
                 {
                     productInfoLabel.Text = String.Format("Процесс удаления {0}: {1}, v. {2}", description.Name, description.Locale, description.Version);
                     errorType = "Ошибка удаления";

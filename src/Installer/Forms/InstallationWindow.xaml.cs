@@ -50,11 +50,11 @@ namespace InstHostWpf.Forms
 
         private void InstallationWindow_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
-            if (control.CurrentPageName != PageName.Finish && control.CurrentPageName != PageName.UpdatePage)
+            if (control.CurrentPageName != PageName.PageSuccess && control.CurrentPageName != PageName.PageError)
             {
                 bool isСutted = false;
                 if (InstructionLoader.GetInstance().product.Status ==
-                    ProductInstructionStatusEnum.Remove)
+                    ProductInstructionStatusEnum.Delete)
                 {
                     isСutted = true;
                 }
@@ -69,7 +69,7 @@ namespace InstHostWpf.Forms
                     if (control.CurrentPage is InstallationPage page)
                     {
                         if (InstructionLoader.GetInstance().product.Status !=
-                            ProductInstructionStatusEnum.Remove)
+                            ProductInstructionStatusEnum.Delete)
                         {
                             Logger.Write("Переход установки в режим отката");
                             page.IsAbortedByUser = true;

@@ -8,6 +8,7 @@ using System.Windows.Documents;
 using static InstHostWpf.Services.RegistryActions;
 using InstInterface;
 using InstGlobal;
+using UserAuth = InstGlobal.UserAuth;
 using System.Threading.Tasks;
 
 namespace InstHostWpf.Forms
@@ -73,7 +74,7 @@ namespace InstHostWpf.Forms
                 control.ExitWithError();
             }
 
-            this.id = PageName.Auth;
+            this.id = PageName.PageLogin;
 
             ChangeState(false);        
         }
@@ -98,7 +99,7 @@ namespace InstHostWpf.Forms
                 Block(true);
                 string login = emailLabel.Text;
                 string password = passwordLabel.Password;
-                ErrCode error = ErrCode.ERR_NONE;
+                ErrCode error = ErrCode.Successfull;
 
                 if (authorizationService != null)
                 {
@@ -123,7 +124,7 @@ namespace InstHostWpf.Forms
                 }
 
                 // логин проходит без ошибок
-                if (error == ErrCode.ERR_NONE)
+                if (error == ErrCode.Successfull)
                 {
                         ChangeState(false);
 
@@ -134,7 +135,7 @@ namespace InstHostWpf.Forms
 
                     try
                     {
-                        if (authorizationService.ErrorCode != ErrCode.ERR_NONE)
+                        if (authorizationService.ErrorCode != ErrCode.Successfull)
                         {
                             control.ErrorPage(id, new ErrorPageInfo()
                             {
@@ -146,11 +147,11 @@ namespace InstHostWpf.Forms
                         }
                         else if (authorizationService.ProductLicense != null)
                         {
-                            control.NextPage(PageName.Installation);
+                            control.NextPage(PageName.PageInstall);
                         }
                         else if (authorizationService.Accessibilities.Count > 0)
                         {
-                            control.NextPage(PageName.LicenseAccessibility);
+                            control.NextPage(PageName.PageLicense);
                         }
                     }
                     catch (Exception exc)
@@ -164,7 +165,7 @@ namespace InstHostWpf.Forms
                         });
                     }
                 }
-                else if (error == ErrCode.ERR_BRUTEFORCE)
+                else if (error == ErrCode.ERR_USER_AUTH_TOO_MANY_USER_REQUESTS)
                 {
                     // логин заблокирован
                     Logger.Write("Превышено кол-во попыток входа");

@@ -30,8 +30,8 @@ namespace InstHostWpf.Services
             get
             {
                 var hidData = InstInterface.ResourcesProvider.GetResource("hidgen");
-                var tempDirPath = String.Format(@"{0}\hidgen", Path.GetTempPath());
-                var tempHidPath = String.Format(@"{0}\HID.exe", tempDirPath);
+                var tempDirPath = Path.Combine(Path.GetTempPath(), "hidgen");
+                var tempHidPath = Path.Combine(tempDirPath, "HID.exe");
                 if (!Directory.Exists(tempDirPath))
                 {
                     Directory.CreateDirectory(tempDirPath);

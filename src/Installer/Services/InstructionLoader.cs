@@ -162,7 +162,7 @@ namespace InstHostWpf.Services
                                         InstInterface.PageName returnPage = default(InstInterface.PageName);
                                         var updatedProduct = InstInterface.SilentInstallerService.GetUpdatedProduct(OtherProducts,
                                             new Version(curProduct.ProductDescription.Version),
-                                            ref instructionStatus, ref returnPage);
+                                            out instructionStatus, out returnPage);
 
                                         if (!InstInterface.SilentInstallerService.HasError)
                                         {

@@ -54,7 +54,7 @@ namespace InstHostWpf.Forms
                 control.ExitWithError();
             }
 
-            id = PageName.RegistrationPageDemo;
+            id = PageName.PageRegistration;
             ChangeState(false); //Снимаем состояние ошибки
         }
 
@@ -72,7 +72,7 @@ namespace InstHostWpf.Forms
                 var login = emailTextBox.Text;
 
                 var t = authorizationService.IsCorrectEmail(login);
-                var error = ErrCode.AllRight;
+                var error = ErrCode.Successfull;
 
                 if (t)
                 {
@@ -90,12 +90,12 @@ namespace InstHostWpf.Forms
                     {
                         if (error == ErrCode.ERR_USER_AUTH_DEMO_EXISTS)
                         {
-                            control.NextPage(PageName.LoginPage, login);
+                            control.NextPage(PageName.PageLogin, login);
                             return;
                         }
 
                         await System.Threading.Tasks.Task.Run(() => authorizationService.GetLicense());
-                        if (authorizationService.ErrorCode != ErrCode.AllRight)
+                        if (authorizationService.ErrorCode != ErrCode.Successfull)
                         {
                             control.ErrorPage(id, new ErrorPageInfo
                             {
@@ -105,7 +105,7 @@ namespace InstHostWpf.Forms
                             return;
                         }
 
-                        control.NextPage(PageName.GetLicensePage, null);
+                        control.NextPage(PageName.PageInstall, null);
 
                     }
                     catch (Exception ex)
@@ -127,7 +127,7 @@ namespace InstHostWpf.Forms
 
         private void AccountLink_Click(object sender, RoutedEventArgs e)
         {
-            control.NextPage(PageName.LoginPage);
+            control.NextPage(PageName.PageLogin);
         }
 
         /// <summary>Переводит страницу в состояние ошибки</summary>

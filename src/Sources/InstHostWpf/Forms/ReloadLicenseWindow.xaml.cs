@@ -151,7 +151,7 @@ namespace InstHostWpf.Forms
 
 
 
-                ErrCode error = ErrCode.AllRight;
+                ErrCode error = ErrCode.Successfull;
                 if (authorizationService != null)
                 {
                     Logger.Write("Попытка авторизации");
@@ -162,7 +162,7 @@ namespace InstHostWpf.Forms
                     });
                 }
 
-                if (error == ErrCode.AllRight)
+                if (error == ErrCode.Successfull)
                 {
                     Logger.Write("Успешная авторизация");
                     ChangeState(false);

@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using InstInterface;
 using InstInterface.Requirements;
-using InstInterface.Utils;
 using SupportLib;
 using InstHostWpf.Services;
 
@@ -30,7 +29,7 @@ namespace InstHostWpf.Forms
 		public SoftwareInspectionPage(PageControl control) : this()
 		{
 			this.control = control;
-			id = PageName.SoftwareInspectionPage;
+			id = PageName.PageInspect;
 			messages = new List<MessageStruct>();
 			service = RequirementService.GetInstance();
 			IProductInstallInstruction pr = InstructionLoader.GetInstance().product;
@@ -59,22 +58,24 @@ namespace InstHostWpf.Forms
 
 
 			IProductInstallInstruction prod = InstructionLoader.GetInstance().product;
-			var nextPage = PageName.LicenseAggPage;
+			var nextPage = PageName.PageInspect;
 
-			if (prod.Status == ProductInstructionStatusEnum.Registration)
-				nextPage = PageName.RegistrationPage;
+			if (prod.Status == ProductInstructionStatusEnum.Install)
+				nextPage = PageName.PageInstallPath;
 			else if (prod.GetCustomParam("IsFreeDemo") == "true")
-				nextPage = PageName.GetLicensePage;
-			else if (prod.Status == ProductInstructionStatusEnum.Upgrading)
-				nextPage = PageName.LoginPage;
-			else if (prod.Status == ProductInstructionStatusEnum.Uninstall)
-				nextPage = PageName.UninstallOptionsPage;
-			else if (prod.Status == ProductInstructionStatusEnum.Installing)
-				nextPage = PageName.LoginPage;
+				nextPage = PageName.PageInstall;
+			else if (prod.Status == ProductInstructionStatusEnum.Update)
+				nextPage = PageName.PageLogin;
+			else if (prod.Status == ProductInstructionStatusEnum.Delete)
+				nextPage = PageName.PageUninstall;
+			else if (prod.Status == ProductInstructionStatusEnum.Reinstall)
+				nextPage = PageName.PageLogin;
+			else if (prod.Status == ProductInstructionStatusEnum.WaitSelectProduct)
+				nextPage = PageName.PageProducts;
 			
 			if (IsSuccess)
 			{
-                if (nextPage != PageName.LicenseAggPage)
+                if (nextPage != PageName.PageInspect)
                 {
                     control.NextPage(nextPage);
                 } 

@@ -67,7 +67,7 @@ namespace InstHostWpf.Forms
             {
                 InstructionLoader.GetInstance().product.UninstallIsDeleteFromProgramFiles = true;
             }
-            control.NextPage(PageName.GetLicensePage);
+            control.NextPage(PageName.PageInstall);
         }
     }
 }

@@ -36,6 +36,7 @@ namespace InstHostWpf.Forms
                 tempGrid.MainGrid.Margin = new Thickness(0);
                 Height = tempGrid.MainGrid.Height;
                 tempGrid.ProductName.Content = this.Product.Name + " (" + this.Product.Locale + ", версия " + this.Product.Version + ")";
+                tempGrid.Content = null;
                 grid = tempGrid.MainGrid;
             }
             if (Type == ItemType.Update)
@@ -51,6 +52,7 @@ namespace InstHostWpf.Forms
                     this.Product.Version,
                     newVersion);
                 tempGrid.ProductPath.Content = product.InstallDir;
+                tempGrid.Content = null;
                 grid = tempGrid.MainGrid;
             }
 
@@ -85,6 +87,7 @@ namespace InstHostWpf.Forms
             tempGrid.MainGrid.Margin = new Thickness(0);
             Height = tempGrid.MainGrid.Height;
             tempGrid.LicenseLabel.Content = license.ToString();
+            tempGrid.Content = null;
             grid = tempGrid.MainGrid;
             foreach (var child in grid.Children)
             {

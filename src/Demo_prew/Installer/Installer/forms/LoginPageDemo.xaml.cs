@@ -98,13 +98,13 @@ namespace InstHostWpf.Forms
                         error = authorizationService.ErrorCode;
                     });
                 }
-                if (error == ErrCode.SUCCESS)
+                if (error == ErrCode.Successfull)
                 {
                     ChangeState(false);
                     await Task.Run(() => authorizationService.GetLicense());
                     try
                     {
-                        if (authorizationService.ErrorCode != ErrCode.SUCCESS)
+                        if (authorizationService.ErrorCode != ErrCode.Successfull)
                         {
                             control.ErrorPage(id, new ErrorPageInfo
                             {
@@ -130,14 +130,14 @@ namespace InstHostWpf.Forms
                         return;
                     }
                 }
-                if (error == ErrCode.USER_IP_LOCKED)
+                if (error == ErrCode.ERR_USER_AUTH_TOO_MANY_USER_REQUESTS)
                 {
                     Logger.Write("Превышено кол-во попыток входа");
                     ChangeState(true, "Превышено количество попыток входа. IP заблокирован");
                     Block(false);
                     return;
                 }
-                if (error == ErrCode.API_REFUSED_CONNECTION)
+                if (error == ErrCode.ERR_NETWORK)
                 {
                     Logger.Write("Нет соединения с сервером авторизации");
                     ChangeState(true, "Нет соединения с сервером авторизации");

@@ -62,11 +62,11 @@ namespace InstHostWpf.Forms
             {
                 if (container.Type == ItemType.Install)
                 {
-                    InstructionLoader.GetInstance().product.Status = ProductInstructionStatusEnum.RUN_FRESH_INSTALL;
+                    InstructionLoader.GetInstance().product.Status = ProductInstructionStatusEnum.Install;
                     control.NextPage(PageName.PageInstallPath);
                     return;
                 }
-                InstructionLoader.GetInstance().product.Status = ProductInstructionStatusEnum.RUN_UPDATE;
+                InstructionLoader.GetInstance().product.Status = ProductInstructionStatusEnum.Update;
                 InstructionLoader.GetInstance().product.UpdatedProduct = container.Product;
                 control.NextPage(PageName.PageLogin);
             }
