@@ -32,6 +32,7 @@ namespace Installer.Tests
         protected const string ProductKey = @"SOFTWARE\CyneRex\EN\ZenvalorPoster";
         protected readonly string Root = Path.Combine(Path.GetTempPath(), "InstallerTests-" + Guid.NewGuid().ToString("N"));
         protected TestProcessor Processor = new TestProcessor();
+        protected static readonly string Accounts = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "useraccounts.txt");
 
         protected TestBase()
         {
@@ -64,6 +65,7 @@ namespace Installer.Tests
         public void Dispose()
         {
             Registry.CurrentUser.DeleteSubKeyTree(ProductKey, false);
+            File.Delete(Accounts);
             if (Directory.Exists(Root))
             {
                 Directory.Delete(Root, true);
