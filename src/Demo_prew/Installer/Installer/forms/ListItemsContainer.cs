@@ -36,7 +36,6 @@ namespace InstHostWpf.Forms
                 tempGrid.MainGrid.Margin = new Thickness(0);
                 Height = tempGrid.MainGrid.Height;
                 tempGrid.ProductName.Content = this.Product.Name + " (" + this.Product.Locale + ", версия " + this.Product.Version + ")";
-                tempGrid.Content = null;
                 grid = tempGrid.MainGrid;
             }
             if (Type == ItemType.Update)
@@ -52,7 +51,6 @@ namespace InstHostWpf.Forms
                     this.Product.Version,
                     newVersion);
                 tempGrid.ProductPath.Content = product.InstallDir;
-                tempGrid.Content = null;
                 grid = tempGrid.MainGrid;
             }
 
@@ -87,7 +85,6 @@ namespace InstHostWpf.Forms
             tempGrid.MainGrid.Margin = new Thickness(0);
             Height = tempGrid.MainGrid.Height;
             tempGrid.LicenseLabel.Content = license.ToString();
-            tempGrid.Content = null;
             grid = tempGrid.MainGrid;
             foreach (var child in grid.Children)
             {
