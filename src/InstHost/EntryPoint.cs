@@ -38,10 +38,8 @@ namespace InstHost
                     case "-type":
                         SilentInstallerService.SilentInstallationType = (SilentInstallationType)Enum.Parse(typeof(SilentInstallationType), value, true);
                         break;
-                    default: Logger.Write("Неизвестный аргумент: " + arg); break;
                 }
             }
-            Logger.Write("Запуск установщика: " + string.Join(" ", args));
             var application = new Application();
             if (reloadLicense)
             {
