@@ -34,7 +34,7 @@ namespace SupportLib
             }
         }
 
-        public List<SaleHardwareAccessibility> GetAvailableSales(string login)
+        internal List<SaleHardwareAccessibility> GetAvailableSales(string login)
         {
             Trace("GetAvailableSales " + login);
             lock (sales)
