@@ -61,17 +61,18 @@ namespace InstHost
             var description = loader.product.ProductDescription;
             var authorizationService = AuthorizationService.GetInstance();
             authorizationService.CurrentProduct = loader.product;
+            if (!Utils.CheckProductRegistration(description.Manufacturer, description.Locale, description.Name, description.Version,
+                out ProductDescription installed, out _))
+            {
+                MessageBox.Show("Продукт " + description.Name + " " + description.Version + " не установлен", "Обновление лицензии");
+                return;
+            }
             if (new ReloadLicenseWindow(description).ShowDialog() != true)
             {
                 return;
             }
             authorizationService.GetLicense();
-            if (!Utils.CheckProductRegistration(description.Manufacturer, description.Locale, description.Name, description.Version,
-                out ProductDescription installed, out _))
-            {
-                MessageBox.Show("Продукт " + description.Name + " " + description.Version + " не установлен", "Обновление лицензии");
-            }
-            else if (authorizationService.ProductLicense != null)
+            if (authorizationService.ProductLicense != null)
             {
                 authorizationService.ProductLicense.Save(installed.InstallDir);
                 Logger.Write("Лицензия сохранена в " + installed.InstallDir);
