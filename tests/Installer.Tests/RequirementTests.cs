@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using InstHostWpf.Services;
 using InstInterface;
 using Microsoft.Win32;
@@ -47,9 +48,22 @@ namespace Installer.Tests
         }
 
         [Fact]
+        public void RebootMarkerIsWrittenWhenTheCompanyKeyIsMissing()
+        {
+            Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\CyneRex", false);
+            typeof(RequirementService).GetMethod("NeedRebootToRegistry", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(RequirementService.GetInstance(), null);
+            using (var key = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\CyneRex", true))
+            {
+                Assert.NotNull(key?.GetValue("NeedReboot"));
+                key.DeleteValue("NeedReboot");
+            }
+        }
+
+        [Fact]
         public void InstallPathIsValidatedAndAMissingFolderCreated()
         {
-            Load();
+            var product = Load();
             var service = PathValidationService.GetInstance();
             service.Path = "C:";
             Assert.Equal(PathState.Incorrect, service.CurrentPathState);
@@ -62,9 +76,10 @@ namespace Installer.Tests
             Assert.Equal(PathState.FolderNotFound, service.CurrentPathState);
             try
             {
+                product.ProductDescription.ProductSize = long.MaxValue;
                 Assert.True(service.CreateFolder());
                 Assert.True(Directory.Exists(folder));
-                Assert.Equal(PathState.Correct, service.CurrentPathState);
+                Assert.Equal(PathState.NotEnoughMemory, service.CurrentPathState);
             }
             finally
             {

@@ -41,7 +41,7 @@ namespace InstHostWpf.Services
             try
             {
                 Directory.CreateDirectory(Path);
-                CurrentPathState = PathState.Correct;
+                CurrentPathState = IsEnoughMemory() ? PathState.Correct : PathState.NotEnoughMemory;
                 return true;
             }
             catch (Exception error)

@@ -158,7 +158,7 @@ namespace InstHostWpf.Services
         {
             try
             {
-                RegistryKey keyS = Registry.CurrentUser.OpenSubKey("SOFTWARE");
+                RegistryKey keyS = Registry.CurrentUser.OpenSubKey("SOFTWARE", true);
 
                 if (keyS != null)
                 {

@@ -59,6 +59,8 @@ namespace InstHostWpf.Forms
 
         private void Button_Click(object sender, RoutedEventArgs e)
         {
+            InstructionLoader.GetInstance().product.UninstallIsDeleteFromAppData = false;
+            InstructionLoader.GetInstance().product.UninstallIsDeleteFromProgramFiles = false;
             if (deleteFromAppCheck.IsChecked == true)
             {
                 InstructionLoader.GetInstance().product.UninstallIsDeleteFromAppData = true;
