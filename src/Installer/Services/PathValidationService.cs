@@ -41,7 +41,7 @@ namespace InstHostWpf.Services
             try
             {
                 Directory.CreateDirectory(Path);
-                CurrentPathState = IsEnoughMemory() ? PathState.Correct : PathState.NotEnoughMemory;
+                CurrentPathState = CalculatePathState();
                 return true;
             }
             catch (Exception error)
