@@ -9,7 +9,7 @@ namespace InstInterface
         string ChosenPath { get; set; }
         bool IsAbortedByUser { get; set; }
         void ReportProgress(string operationName, int progressState, bool writeToLog = true);
-        void InstallProcessError(string errorTitile, string errorMessage);
+        void InstallProcessError(string errorTitle, string errorMessage);
         void InstallProcessDone(bool isSuccess);
     }
 }

@@ -54,7 +54,7 @@ namespace Installer.Tests
 
             product = Load();
             Assert.Equal(ProductInstructionStatusEnum.Reinstall, product.Status);
-            Assert.Equal(Root, InstructionLoader.GetInstance().ChoosenPath);
+            Assert.Equal(Root, InstructionLoader.GetInstance().ChosenPath);
         }
 
         [Fact]

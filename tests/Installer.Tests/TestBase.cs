@@ -22,7 +22,7 @@ namespace Installer.Tests
         public bool? Done { get; private set; }
 
         public void ReportProgress(string operationName, int progressState, bool writeToLog = true) => Progress.Add(progressState);
-        public void InstallProcessError(string errorTitile, string errorMessage) => Error = errorTitile + ": " + errorMessage;
+        public void InstallProcessError(string errorTitle, string errorMessage) => Error = errorTitle + ": " + errorMessage;
         public void InstallProcessDone(bool isSuccess) => Done = isSuccess;
     }
 

@@ -17,10 +17,10 @@ namespace InstHostWpf.Forms
         public ErrorPageMessageContainer(string message, string iconName, string link = null)
         {
             ContextMenu contextMenu = new ContextMenu();
-            MenuItem Item = new MenuItem();
-            Item.Click += Copy_Click;
-            Item.Header = "Копировать";
-            contextMenu.Items.Add(Item);
+            MenuItem item = new MenuItem();
+            item.Click += Copy_Click;
+            item.Header = "Копировать";
+            contextMenu.Items.Add(item);
             this.ContextMenu = contextMenu;
 
 
@@ -171,7 +171,7 @@ namespace InstHostWpf.Forms
          );
         }
 
-        private void Button1_Click(object sender, RoutedEventArgs e)
+        private void CloseButton_Click(object sender, RoutedEventArgs e)
         {
             control.ExitWithError();
         }

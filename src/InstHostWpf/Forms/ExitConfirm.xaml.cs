@@ -16,9 +16,9 @@ namespace InstHostWpf.Forms
             Title = "Установщик CyneRex";
         }
 
-        public ExitConfirm(bool isUninstallMod = false):this()
+        public ExitConfirm(bool isUninstallMode = false):this()
         {
-            if (isUninstallMod)
+            if (isUninstallMode)
             {
                 Question.Text = "Вы действительно хотите прервать удаление?";
             }

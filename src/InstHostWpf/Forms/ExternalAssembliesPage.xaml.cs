@@ -65,17 +65,17 @@ namespace InstHostWpf.Forms
                     return;
                 }
 
-                RegistryKey gpr = Registry.CurrentUser.OpenSubKey(@"Software\CyneRex");
+                RegistryKey companyKey = Registry.CurrentUser.OpenSubKey(@"Software\CyneRex");
 
-                foreach (RegistryKey productKey in RegistryActions.GetSubKeys(gpr))
+                foreach (RegistryKey localeKey in RegistryActions.GetSubKeys(companyKey))
                 {
-                    foreach (RegistryKey versionKey in RegistryActions.GetSubKeys(productKey))
+                    foreach (RegistryKey productKey in RegistryActions.GetSubKeys(localeKey))
                     {
-                        foreach (RegistryKey buildKey in RegistryActions.GetSubKeys(versionKey))
+                        foreach (RegistryKey versionKey in RegistryActions.GetSubKeys(productKey))
                         {
                             try
                             {
-                                string path = buildKey?.GetValue("InstallDir")?.ToString() + "\\Progs\\ExternalAssemblies\\";
+                                string path = versionKey?.GetValue("InstallDir")?.ToString() + "\\Progs\\ExternalAssemblies\\";
                                 if (Directory.Exists(path))
                                 {
                                     int count = Directory.GetFiles(path, "*.*", SearchOption.AllDirectories).Length + Directory.GetDirectories(path).Length;
@@ -85,7 +85,7 @@ namespace InstHostWpf.Forms
                             }
                             catch (Exception exception)
                             {
-                                Logger.Write($"Не удалось получить информацию о содержимом папки внешних сборок для версии {buildKey}", exception);
+                                Logger.Write($"Не удалось получить информацию о содержимом папки внешних сборок для версии {versionKey}", exception);
                             }
                         }
                     }
@@ -129,7 +129,7 @@ namespace InstHostWpf.Forms
             control.NextPage(PageName.PageLogin);
         }
 
-        private void Licenses_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        private void Folders_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             for (int i = 0; i < e.AddedItems.Count; i++)
             {

@@ -20,14 +20,14 @@ namespace InstHostWpf.Forms
 
         public HardwareDescription Hardware { get; }
 
-        private List<Label> lables;
+        private List<Label> labels;
 
         private Brush normal;
         private Brush selected;
 
         public ListItemsContainer(ItemType type, ProductDescription product, string newVersion = "1.0.0.0")
         {
-            lables = new List<Label>();
+            labels = new List<Label>();
             this.Type = type;
             Product = product;
             if (Type == ItemType.Install)
@@ -58,7 +58,7 @@ namespace InstHostWpf.Forms
             {
                 if (child is Label lab)
                 {
-                    lables.Add(lab);
+                    labels.Add(lab);
                 }
 
                 if (child is StackPanel sp)
@@ -67,7 +67,7 @@ namespace InstHostWpf.Forms
                     {
                         if (child1 is Label lab1)
                         {
-                            lables.Add(lab1);
+                            labels.Add(lab1);
                         }
                     }
                 }
@@ -78,7 +78,7 @@ namespace InstHostWpf.Forms
 
         public ListItemsContainer(SaleHardwareAccessibility license)
         {
-            lables = new List<Label>();
+            labels = new List<Label>();
             this.Type = ItemType.License;
             License = license;
             Containers.LicenseGrid tempGrid = new Containers.LicenseGrid();
@@ -90,7 +90,7 @@ namespace InstHostWpf.Forms
             {
                 if (child is Label lab)
                 {
-                    lables.Add(lab);
+                    labels.Add(lab);
                 }
 
                 if (child is StackPanel sp)
@@ -99,7 +99,7 @@ namespace InstHostWpf.Forms
                     {
                         if (child1 is Label lab1)
                         {
-                            lables.Add(lab1);
+                            labels.Add(lab1);
                         }
                     }
                 }
@@ -110,7 +110,7 @@ namespace InstHostWpf.Forms
 
         public void SetColor(Brush brush, bool selection)
         {
-            foreach (var label in lables)
+            foreach (var label in labels)
             {
                 if (label.Name == "ProductPath")
                 {

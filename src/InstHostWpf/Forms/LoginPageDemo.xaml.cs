@@ -72,7 +72,7 @@ namespace InstHostWpf.Forms
         {
         }
 
-        private async void Button1_Click(object sender, RoutedEventArgs e)
+        private async void LoginButton_Click(object sender, RoutedEventArgs e)
         {
             if (tries < 3)
             {

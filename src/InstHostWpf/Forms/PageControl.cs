@@ -22,14 +22,14 @@ namespace InstHostWpf.Forms
 
         private Dispatcher dispatcher;
 
-        private Dispatcher wDispatcher;
+        private Dispatcher windowDispatcher;
 
         private DefaultEventQueue nextPageEventQueue;
 
         public PageControl(InstallationWindow parent, Dispatcher dispatcher)
         {
             this.parent = parent;
-            this.wDispatcher = dispatcher;
+            this.windowDispatcher = dispatcher;
             try
             {
                 Logger.Write("Инициализация страниц");
@@ -57,7 +57,7 @@ namespace InstHostWpf.Forms
                     return;
                 }
                 this.SetCurrentPage(page);
-                wDispatcher.Invoke((Func<object>)(() => parent.Content = CurrentPage));
+                windowDispatcher.Invoke((Func<object>)(() => parent.Content = CurrentPage));
                 dispatcher.Invoke(delegate
                 {
                     CurrentPage.Prepare(addParam);
@@ -81,7 +81,7 @@ namespace InstHostWpf.Forms
                 {
                     return;
                 }
-                wDispatcher.Invoke((Func<object>)(() => parent.Content = errorPage));
+                windowDispatcher.Invoke((Func<object>)(() => parent.Content = errorPage));
                 errorPage.ResetState();
                 errorPage.SetError(info, sender);
                 if (errorPage.IsWorkNeeded())

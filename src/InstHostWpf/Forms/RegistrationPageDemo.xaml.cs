@@ -71,10 +71,10 @@ namespace InstHostWpf.Forms
                 Block(true);
                 var login = emailTextBox.Text;
 
-                var t = authorizationService.IsCorrectEmail(login);
+                var isCorrectEmail = authorizationService.IsCorrectEmail(login);
                 var error = ErrCode.Successfull;
 
-                if (t)
+                if (isCorrectEmail)
                 {
                     Logger.Write("Попытка регистрации");
                     await System.Threading.Tasks.Task.Run(() =>

@@ -133,7 +133,7 @@ namespace InstHostWpf.Forms
         }
 
         /// <summary>Нажата кнопка "Вход"</summary>
-        private async void Button1_Click(object sender, RoutedEventArgs e)
+        private async void LoginButton_Click(object sender, RoutedEventArgs e)
         {
             if (tries < 3)
             {

@@ -22,7 +22,7 @@ namespace InstHostWpf.Forms
 
 		private PageControl control;
 		private PageName id;
-		private bool IsSuccess=true;
+		private bool isSuccess=true;
 		RequirementService service;
 		List<MessageStruct> messages;
 
@@ -32,14 +32,14 @@ namespace InstHostWpf.Forms
 			id = PageName.PageInspect;
 			messages = new List<MessageStruct>();
 			service = RequirementService.GetInstance();
-			IProductInstallInstruction pr = InstructionLoader.GetInstance().product;
-			service.Soft = new List<IProductInstallInstruction>() { pr };
+			IProductInstallInstruction product = InstructionLoader.GetInstance().product;
+			service.Soft = new List<IProductInstallInstruction>() { product };
 			service.Defined =() => {
 				foreach (var requirement in service.Requirements)
 				{
 					if (!requirement.IsAvailable)
 					{
-						IsSuccess = false;
+						isSuccess = false;
 						messages.Add(new MessageStruct
 						{
 							Message = requirement.WarningText,
@@ -57,23 +57,23 @@ namespace InstHostWpf.Forms
 			service?.Define();
 
 
-			IProductInstallInstruction prod = InstructionLoader.GetInstance().product;
+			IProductInstallInstruction product = InstructionLoader.GetInstance().product;
 			var nextPage = PageName.PageInspect;
 
-			if (prod.Status == ProductInstructionStatusEnum.Install)
+			if (product.Status == ProductInstructionStatusEnum.Install)
 				nextPage = PageName.PageInstallPath;
-			else if (prod.GetCustomParam("IsFreeDemo") == "true")
+			else if (product.GetCustomParam("IsFreeDemo") == "true")
 				nextPage = PageName.PageInstall;
-			else if (prod.Status == ProductInstructionStatusEnum.Update)
+			else if (product.Status == ProductInstructionStatusEnum.Update)
 				nextPage = PageName.PageLogin;
-			else if (prod.Status == ProductInstructionStatusEnum.Delete)
+			else if (product.Status == ProductInstructionStatusEnum.Delete)
 				nextPage = PageName.PageUninstall;
-			else if (prod.Status == ProductInstructionStatusEnum.Reinstall)
+			else if (product.Status == ProductInstructionStatusEnum.Reinstall)
 				nextPage = PageName.PageLogin;
-			else if (prod.Status == ProductInstructionStatusEnum.WaitSelectProduct)
+			else if (product.Status == ProductInstructionStatusEnum.WaitSelectProduct)
 				nextPage = PageName.PageProducts;
 			
-			if (IsSuccess)
+			if (isSuccess)
 			{
                 if (nextPage != PageName.PageInspect)
                 {
@@ -114,7 +114,7 @@ namespace InstHostWpf.Forms
 
 		public void Prepare(object param = null)
 		{
-			IsSuccess = true;
+			isSuccess = true;
 			messages.Clear();
 		}
 		#endregion

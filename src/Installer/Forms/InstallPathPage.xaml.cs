@@ -57,14 +57,14 @@ namespace InstHostWpf.Forms
 
         private void ConfirmButton_Click(object sender, RoutedEventArgs e)
         {
-            InstructionLoader.GetInstance().ChoosenPath = service.Path;
+            InstructionLoader.GetInstance().ChosenPath = service.Path;
 
             var product = InstructionLoader.GetInstance().product;
 
-            var product_name = product.ProductDescription.Name;
-            var product_status = InstructionLoader.GetInstance().product.Status;
+            var productName = product.ProductDescription.Name;
+            var productStatus = InstructionLoader.GetInstance().product.Status;
 
-            if ((product_name.Contains("ZenvalorPoster") || product_name.Contains("ZenvalorDroid") || product_name.Contains("ZenvalorBox") || product_name.Contains("ProjectMaker")) && product_status == ProductInstructionStatusEnum.Install)
+            if ((productName.Contains("ZenvalorPoster") || productName.Contains("ZenvalorDroid") || productName.Contains("ZenvalorBox") || productName.Contains("ProjectMaker")) && productStatus == ProductInstructionStatusEnum.Install)
             {
                 if (NeedShowEaPage())
                     control.NextPage(PageName.PageExternalAssemblies);
@@ -86,9 +86,9 @@ namespace InstHostWpf.Forms
         {
             try
             {
-                foreach (RegistryKey companyKey in RegistryActions.GetSubKeys(Registry.CurrentUser.OpenSubKey(@"Software\CyneRex")))
+                foreach (RegistryKey localeKey in RegistryActions.GetSubKeys(Registry.CurrentUser.OpenSubKey(@"Software\CyneRex")))
                 {
-                    foreach (RegistryKey productKey in RegistryActions.GetSubKeys(companyKey))
+                    foreach (RegistryKey productKey in RegistryActions.GetSubKeys(localeKey))
                     {
                         foreach (RegistryKey versionKey in RegistryActions.GetSubKeys(productKey))
                         {

@@ -74,9 +74,9 @@ namespace InstHostWpf.Forms
         /// <summary>
         /// Обработка событий при ошибке
         /// </summary>
-        /// <param name="errorTitile">Тип ошибки</param>
+        /// <param name="errorTitle">Тип ошибки</param>
         /// <param name="errorMessage">Расширенное описание</param>
-        public void InstallProcessError(string errorTitile, string errorMessage)
+        public void InstallProcessError(string errorTitle, string errorMessage)
         {
             if (abortPending)
             {
@@ -85,7 +85,7 @@ namespace InstHostWpf.Forms
             abortPending = true;
 
             //Основное сообщение об ошибке
-            string completeMessage = errorTitile + (string.IsNullOrEmpty(errorMessage) ? "" : ": \n" + errorMessage);
+            string completeMessage = errorTitle + (string.IsNullOrEmpty(errorMessage) ? "" : ": \n" + errorMessage);
             lastErrorMessage = completeMessage;
 
             try
@@ -201,7 +201,7 @@ namespace InstHostWpf.Forms
                 }
                 if (product.Status == ProductInstructionStatusEnum.Reinstall)
                 {
-                    InstallPath = InstructionLoader.GetInstance().ChoosenPath;
+                    InstallPath = InstructionLoader.GetInstance().ChosenPath;
                     uninstallMode = false;
                 }
                 if (product.Status == ProductInstructionStatusEnum.Delete)
@@ -214,7 +214,7 @@ namespace InstHostWpf.Forms
 
                 if (product.Status == ProductInstructionStatusEnum.Update && !String.IsNullOrEmpty(SilentInstallerService.InputInstallPath))
                 {
-                    InstallPath = InstructionLoader.GetInstance().ChoosenPath;
+                    InstallPath = InstructionLoader.GetInstance().ChosenPath;
                 }
 
                 //Уменьшение шрифта, пока текст не поместится

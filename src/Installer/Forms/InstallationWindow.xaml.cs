@@ -52,14 +52,14 @@ namespace InstHostWpf.Forms
         {
             if (control.CurrentPageName != PageName.PageSuccess && control.CurrentPageName != PageName.PageError)
             {
-                bool isСutted = false;
+                bool isUninstallMode = false;
                 if (InstructionLoader.GetInstance().product.Status ==
                     ProductInstructionStatusEnum.Delete)
                 {
-                    isСutted = true;
+                    isUninstallMode = true;
                 }
 
-                ExitConfirm dialog = new ExitConfirm(isСutted);
+                ExitConfirm dialog = new ExitConfirm(isUninstallMode);
                 dialog.Owner = this;
 
                 control.CurrentPage.Pause();

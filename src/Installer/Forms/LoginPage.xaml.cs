@@ -85,12 +85,12 @@ namespace InstHostWpf.Forms
             {
                 Dispatcher.Invoke(() =>
                 {
-                    Button1_Click(this, new RoutedEventArgs());
+                    LoginButton_Click(this, new RoutedEventArgs());
                 });
             }
         }
 
-        private async void Button1_Click(object sender, RoutedEventArgs e)
+        private async void LoginButton_Click(object sender, RoutedEventArgs e)
         {
             if (tries < 3)
             {

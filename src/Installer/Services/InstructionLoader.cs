@@ -15,7 +15,7 @@ namespace InstHostWpf.Services
 
         public InstInterface.IProductInstallInstruction product { get; private set; }
         public List<InstInterface.ProductDescription> OtherProducts { get; private set; }
-        public string ChoosenPath { get; set; }
+        public string ChosenPath { get; set; }
 
         public static InstructionLoader GetInstance()
         {
@@ -140,7 +140,7 @@ namespace InstHostWpf.Services
                                         oldVersionProduct.Name, oldVersionProduct.Version, oldVersionProduct.BuildDate.ToShortDateString(),
                                         oldVersionProduct.BuildId));
                                 curProduct.Status = InstInterface.ProductInstructionStatusEnum.Reinstall;
-                                ChoosenPath = productInstallDir;
+                                ChosenPath = productInstallDir;
                                 InstInterface.Logger.Write(
                                     $"Статус инструкции \"{curProduct.ProductDescription.Name}\": Переустановка");
                             }

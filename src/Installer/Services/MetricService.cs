@@ -109,17 +109,17 @@ namespace InstHostWpf.Services
 
         static bool ExistsLocal(string app, string appType)
         {
-            var registry = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\CyneRex");
+            var companyKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\CyneRex");
 
-            foreach (var subKey in RegistryActions.GetSubKeys(registry))
+            foreach (var localeKey in RegistryActions.GetSubKeys(companyKey))
             {
-                foreach (var subSubkey in RegistryActions.GetSubKeys(subKey))
+                foreach (var productKey in RegistryActions.GetSubKeys(localeKey))
                 {
-                    if (!subSubkey.Name.ToLower().Contains(app) || !subSubkey.Name.ToLower().Contains(appType))
+                    if (!productKey.Name.ToLower().Contains(app) || !productKey.Name.ToLower().Contains(appType))
                         continue;
-                    foreach (var subSubSubkey in RegistryActions.GetSubKeys(subSubkey))
+                    foreach (var versionKey in RegistryActions.GetSubKeys(productKey))
                     {
-                        if (!string.IsNullOrEmpty(subSubSubkey.GetValue("InstallDir")?.ToString()))
+                        if (!string.IsNullOrEmpty(versionKey.GetValue("InstallDir")?.ToString()))
                             return true;
                     }
                 }

@@ -55,8 +55,8 @@ namespace InstHostWpf.Services
         {
             try
             {
-                var spacesChecker = new Regex(@"[^a-zA-Z0-9_ \:\;\^\$\#\@\%\!\.\,\-\+\=\'\\\(\)\[\]\/]");
-                if (Path.Length < 3 || Path[1] != ':' || spacesChecker.IsMatch(Path))
+                var forbiddenCharsChecker = new Regex(@"[^a-zA-Z0-9_ \:\;\^\$\#\@\%\!\.\,\-\+\=\'\\\(\)\[\]\/]");
+                if (Path.Length < 3 || Path[1] != ':' || forbiddenCharsChecker.IsMatch(Path))
                 {
                     return PathState.Incorrect;
                 }

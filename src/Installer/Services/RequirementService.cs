@@ -158,11 +158,11 @@ namespace InstHostWpf.Services
         {
             try
             {
-                RegistryKey keyS = Registry.CurrentUser.OpenSubKey("SOFTWARE", true);
+                RegistryKey softwareKey = Registry.CurrentUser.OpenSubKey("SOFTWARE", true);
 
-                if (keyS != null)
+                if (softwareKey != null)
                 {
-                    RegistryKey key = keyS.GetSubKeyNames().Contains("CyneRex") ? keyS.OpenSubKey("CyneRex", true) : keyS.CreateSubKey("CyneRex");
+                    RegistryKey key = softwareKey.GetSubKeyNames().Contains("CyneRex") ? softwareKey.OpenSubKey("CyneRex", true) : softwareKey.CreateSubKey("CyneRex");
 
                     if (key != null)
                     {
