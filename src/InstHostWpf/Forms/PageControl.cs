@@ -57,7 +57,7 @@ namespace InstHostWpf.Forms
                     return;
                 }
                 this.SetCurrentPage(page);
-                windowDispatcher.Invoke((Func<object>)(() => parent.Content = CurrentPage));
+                windowDispatcher.Invoke(() => parent.Content = CurrentPage);
                 dispatcher.Invoke(delegate
                 {
                     CurrentPage.Prepare(addParam);
@@ -81,7 +81,7 @@ namespace InstHostWpf.Forms
                 {
                     return;
                 }
-                windowDispatcher.Invoke((Func<object>)(() => parent.Content = errorPage));
+                windowDispatcher.Invoke(() => parent.Content = errorPage);
                 errorPage.ResetState();
                 errorPage.SetError(info, sender);
                 if (errorPage.IsWorkNeeded())

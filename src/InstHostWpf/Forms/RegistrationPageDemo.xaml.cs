@@ -139,7 +139,7 @@ namespace InstHostWpf.Forms
                 errorIcon.Visibility = Visibility.Collapsed;
                 errorMessage.Visibility = Visibility.Collapsed;
                 nextButton.Margin = new Thickness(180d, 217d, 180d, 0d);
-                linkLabel.Margin = new Thickness(185d, 272d, 185d, 0d); ;
+                linkLabel.Margin = new Thickness(185d, 272d, 185d, 0d);
             }
             else
             {

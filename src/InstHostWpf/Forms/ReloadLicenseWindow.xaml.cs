@@ -44,7 +44,7 @@ namespace InstHostWpf.Forms
             this.product = product;
             ChangeState(false, null); //Снимаем ошибку
             //Переопределяем сервис авторизации
-            authorizationService = InstHostWpf.Services.AuthorizationService.GetInstance();
+            authorizationService = AuthorizationService.GetInstance();
             Prepare();
         }
 
@@ -59,11 +59,11 @@ namespace InstHostWpf.Forms
         {
             tries = 0;
 
-            Dispatcher.Invoke((System.Action)(() => 
+            Dispatcher.Invoke(() => 
             {
                 authorizationService.CurrentProductDescription = product;
                 user = UserAuthInfo.GetAuthInfoFromRegistry(product.Manufacturer, product.Locale, product.Name);
-                ErrCode errCode =  new ErrCode();
+                ErrCode errCode = default(ErrCode);
                 //Если смогли получить информацию из реестра
                 if (user != null)
                 {
@@ -79,7 +79,7 @@ namespace InstHostWpf.Forms
                     emailLabel.Text = "";
                     passwordLabel.Password = "";
                 }
-            }));
+            });
 
             Block(false);
             if (isErrorState) ChangeState(false);

@@ -223,15 +223,11 @@ namespace InstHostWpf.Forms
                     productInfoLabel.FontSize--;
                 }
             }
-
-    catch
-
-    (Exception ex)
-    {
-        Logger.Write(ex.Message, ex);
-        control.ExitWithError();
-    
-}
+            catch (Exception ex)
+            {
+                Logger.Write(ex.Message, ex);
+                control.ExitWithError();
+            }
             #endregion
         }
 

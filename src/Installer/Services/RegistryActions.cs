@@ -5,7 +5,7 @@ namespace InstHostWpf.Services
 {
     static class RegistryActions
     {
-        public  static  bool IsSubKeyExists(string registryPath)
+        public static bool IsSubKeyExists(string registryPath)
         {
             using (RegistryKey productSubKey = Registry.CurrentUser.OpenSubKey(registryPath, false))
             {
@@ -38,7 +38,8 @@ namespace InstHostWpf.Services
             }
         }
 
-        public static object GetSubKeyValue(string registryPath, string name)        {
+        public static object GetSubKeyValue(string registryPath, string name)
+        {
             using (RegistryKey productSubKey = Registry.CurrentUser.OpenSubKey(registryPath))
             {
                 object res = productSubKey.GetValue(name);
