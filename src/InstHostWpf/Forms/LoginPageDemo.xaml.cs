@@ -155,9 +155,9 @@ namespace InstHostWpf.Forms
             {
                 control.NextPage(PageName.PageRegistration);
             }
-            catch (Exception a)
+            catch (Exception ex)
             {
-                Logger.Write("Ошибка перехода: ", a);
+                Logger.Write("Ошибка перехода: ", ex);
             }
         }   
 
@@ -168,9 +168,9 @@ namespace InstHostWpf.Forms
                 Logger.Write("Переход по внешней ссылке");
                 System.Diagnostics.Process.Start("https://userarea.cynerex.example/lk/ForgetPassword.aspx");
             }
-            catch (Exception a)
+            catch (Exception ex)
             {
-                Logger.Write("Ошибка перехода: ", a);
+                Logger.Write("Ошибка перехода: ", ex);
             }
 
         }

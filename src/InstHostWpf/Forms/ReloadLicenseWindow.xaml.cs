@@ -196,9 +196,9 @@ namespace InstHostWpf.Forms
                 Logger.Write("Переход по внешней ссылке");
                 Process.Start("https://userarea.cynerex.example/lk/ForgetPassword.aspx");
             }
-            catch (Exception ee)
+            catch (Exception ex)
             {
-                Logger.Write("Ошибка перехода: ", ee);
+                Logger.Write("Ошибка перехода: ", ex);
             }
         }
 
