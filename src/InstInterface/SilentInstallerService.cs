@@ -57,7 +57,7 @@ namespace InstInterface
             return updated;
         }
 
-        private static Version ParseVersion(string version)
+        public static Version ParseVersion(string version)
         {
             var beta = version.IndexOf("beta", StringComparison.Ordinal);
             return new Version(beta < 0 ? version : version.Substring(0, beta));

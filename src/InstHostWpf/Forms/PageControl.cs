@@ -40,6 +40,7 @@ namespace InstHostWpf.Forms
             catch (Exception e)
             {
                 Logger.Write("Ошибка инициализации страниц: ", e);
+                Environment.Exit(1);
             }
             this.nextPageEventQueue = new DefaultEventQueue("NextPageEventQueue", 30);
             this.NextPage(PageName.PageWelcome, null);

@@ -36,7 +36,7 @@ namespace InstHostWpf.Forms
                 IProductInstallInstruction currentProduct = InstructionLoader.GetInstance().product;
                 ProductInstructionStatusEnum status;
                 PageName nextPage;
-                ProductDescription productToUpdate = SilentInstallerService.GetUpdatedProduct(InstructionLoader.GetInstance().OtherProducts, new Version(currentProduct.ProductDescription.Version), out status, out nextPage);
+                ProductDescription productToUpdate = SilentInstallerService.GetUpdatedProduct(InstructionLoader.GetInstance().OtherProducts, SilentInstallerService.ParseVersion(currentProduct.ProductDescription.Version), out status, out nextPage);
                 if (!SilentInstallerService.HasError)
                 {
                     currentProduct.UpdatedProduct = productToUpdate;

@@ -51,6 +51,10 @@ namespace InstHostWpf.Forms
                     {
                         ConfirmButton_Click(this, new RoutedEventArgs());
                     }
+                    else
+                    {
+                        SilentInstallerService.ExitWithError("Путь установки не подходит: " + errorLabel.Content, false);
+                    }
                 });
             }
         }

@@ -217,6 +217,7 @@ namespace InstHostWpf.Services
             catch (Exception error)
             {
                 Logger.Write("Ошибка авторизации: ", error);
+                ErrorCode = ErrCode.ERR_NETWORK;
             }
         }
 
@@ -249,6 +250,7 @@ namespace InstHostWpf.Services
             catch (Exception error)
             {
                 Logger.Write("Ошибка регистрации: ", error);
+                ErrorCode = ErrCode.ERR_NETWORK;
             }
         }
 

@@ -161,7 +161,7 @@ namespace InstHostWpf.Services
                                         InstInterface.ProductInstructionStatusEnum instructionStatus = default(InstInterface.ProductInstructionStatusEnum);
                                         InstInterface.PageName returnPage = default(InstInterface.PageName);
                                         var updatedProduct = InstInterface.SilentInstallerService.GetUpdatedProduct(OtherProducts,
-                                            new Version(curProduct.ProductDescription.Version),
+                                            InstInterface.SilentInstallerService.ParseVersion(curProduct.ProductDescription.Version),
                                             out instructionStatus, out returnPage);
 
                                         if (!InstInterface.SilentInstallerService.HasError)
@@ -255,6 +255,7 @@ namespace InstHostWpf.Services
             if (!v1v.Equals(v2v)) return v1v.CompareTo(v2v);
             if (v1term == "" && v2term != "") return 1;
             if (v1term != "" && v2term == "") return -1;
+            if (int.TryParse(v1term.Replace("beta", ""), out var v1num) && int.TryParse(v2term.Replace("beta", ""), out var v2num)) return v1num.CompareTo(v2num);
             return v1term.CompareTo(v2term);
         }
     }

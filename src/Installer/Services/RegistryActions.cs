@@ -42,8 +42,8 @@ namespace InstHostWpf.Services
         {
             using (RegistryKey productSubKey = Registry.CurrentUser.OpenSubKey(registryPath))
             {
-                object res = productSubKey.GetValue(name);
-                productSubKey.Close();
+                object res = productSubKey?.GetValue(name);
+                productSubKey?.Close();
                 return res;
             }
         }

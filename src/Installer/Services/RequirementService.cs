@@ -34,7 +34,7 @@ namespace InstHostWpf.Services
         [DllImport("kernel32.dll", ExactSpelling = true)]
         internal static extern IntPtr GetCurrentProcess();
 
-        [DllImport("advapi32.dll", EntryPoint = "InitiateSystemShutdownEx")]
+        [DllImport("advapi32.dll", EntryPoint = "InitiateSystemShutdown")]
         private static extern int InitiateSystemShutdown(string lpMachineName, string lpMessage, int dwTimeout, bool bForceAppsClosed, bool bRebootAfterShutdown);
 
         [DllImport("advapi32.dll", ExactSpelling = true, SetLastError = true)]
@@ -169,6 +169,7 @@ namespace InstHostWpf.Services
                         key.SetValue("NeedReboot", DateTime.Now.ToBinary());
                         key.Close();
                     }
+                    softwareKey.Close();
                 }
             }
             catch (Exception e)
